@@ -415,6 +415,11 @@ namespace TalsaNia
 
         }
 
+        void Instance_OnShowDashboard()
+        {
+            this.BeginInvoke(new DelegateUtils.NoParameter(ShowAgentUI));
+        }
+
         void objRepository_OnActivateServer()
         {
             ShowAgentUI();
@@ -1360,6 +1365,8 @@ namespace TalsaNia
             this.contextMenuStripTray = new System.Windows.Forms.ContextMenuStrip(this.components);
             this.launchLogWindowToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.launchDashboardToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.notifyIconTray = new System.Windows.Forms.NotifyIcon(this.components);
             this.contextMenuShowNotifications.SuspendLayout();
             this.contextMenuStripTray.SuspendLayout();
             this.SuspendLayout();
@@ -1381,9 +1388,10 @@ namespace TalsaNia
             // 
             this.contextMenuStripTray.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.launchLogWindowToolStripMenuItem,
-            this.launchDashboardToolStripMenuItem});
+            this.launchDashboardToolStripMenuItem,
+            this.exitToolStripMenuItem});
             this.contextMenuStripTray.Name = "contextMenuStripTray";
-            this.contextMenuStripTray.Size = new System.Drawing.Size(184, 48);
+            this.contextMenuStripTray.Size = new System.Drawing.Size(184, 70);
             // 
             // launchLogWindowToolStripMenuItem
             // 
@@ -1399,6 +1407,22 @@ namespace TalsaNia
             this.launchDashboardToolStripMenuItem.Size = new System.Drawing.Size(183, 22);
             this.launchDashboardToolStripMenuItem.Text = "Launch Dashboard";
             this.launchDashboardToolStripMenuItem.Click += new System.EventHandler(this.launchDashboardToolStripMenuItem_Click);
+            // 
+            // exitToolStripMenuItem
+            // 
+            this.exitToolStripMenuItem.Name = "exitToolStripMenuItem";
+            this.exitToolStripMenuItem.Size = new System.Drawing.Size(183, 22);
+            this.exitToolStripMenuItem.Text = "Exit";
+            this.exitToolStripMenuItem.Click += new System.EventHandler(this.exitToolStripMenuItem_Click);
+            // 
+            // notifyIconTray
+            // 
+            this.notifyIconTray.ContextMenuStrip = this.contextMenuStripTray;
+            this.notifyIconTray.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIconTray.Icon")));
+            this.notifyIconTray.Text = "TradingApp Store Services";
+            this.notifyIconTray.Visible = true;
+            this.notifyIconTray.BalloonTipClicked += new System.EventHandler(this.notifyIconTray_BalloonTipClicked);
+            this.notifyIconTray.DoubleClick += new System.EventHandler(this.notifyIconTray_DoubleClick);
             // 
             // MainForm
             // 
@@ -1430,6 +1454,8 @@ namespace TalsaNia
         private ContextMenuStrip contextMenuStripTray;
         private ToolStripMenuItem launchDashboardToolStripMenuItem;
         private ToolStripMenuItem launchLogWindowToolStripMenuItem;
+        private ToolStripMenuItem exitToolStripMenuItem;
+        private NotifyIcon notifyIconTray;
 
         /// <summary>
         /// Written from the feed event thread and read on the UI thread.
