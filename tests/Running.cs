@@ -28,7 +28,7 @@ namespace TelraRo.Tests
         static Running()
         {
             Environment.SetEnvironmentVariable("QUADARO_DATA", Data);
-            Properties.Settings.Default.EnableLog = true;
+            Properties.Settings.Default["EnableLog"] = true;
             UiThread = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.IsBackground = true;

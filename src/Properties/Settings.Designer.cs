@@ -19,15 +19,12 @@ namespace TelraRo.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool EnableLog {
             get {
                 return ((bool)(this["EnableLog"]));
-            }
-            set {
-                this["EnableLog"] = value;
             }
         }
     }
