@@ -844,6 +844,7 @@ namespace TalsaNia
                 // away.
                 if (!notifyIconDownload.Visible)
                 {
+                    notifyIconDownload.BalloonTipText = "Downloading TradingApps";
                     notifyIconDownload.Visible = true;
                     notifyIconDownload.ShowBalloonTip(10000);
                 }
@@ -1001,9 +1002,9 @@ namespace TalsaNia
         }
          protected void UpdateFeedStatus()
          {
-             // True for every status other than Disconnected. The call is posted again, so the
-             // dialog change runs on a later turn of the message loop.
-             bool updateFlag = FeedStatus != EFeedStatus.Disconnected;
+             // True only for Disconnected, which shows the offline dialog. The call is posted
+             // again, so the dialog change runs on a later turn of the message loop.
+             bool updateFlag = FeedStatus == EFeedStatus.Disconnected;
              this.BeginInvoke(new DelayShowDelegate(agentUI.ShowWorkOfflineDialog), updateFlag);
          }
 

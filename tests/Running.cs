@@ -99,7 +99,11 @@ namespace TelraRo.Tests
 
         public static void Click(Control root, string button)
         {
-            Ui(() => All(root).OfType<Button>().First(b => b.Text == button).PerformClick());
+            Ui(() =>
+            {
+                ((Form)root).Show();
+                All(root).OfType<Button>().First(b => b.Text == button).PerformClick();
+            });
         }
 
         public static void ClickRow(string item, string button)

@@ -214,11 +214,11 @@ namespace QuadaRoAgentUI
 
         public void AddTrailExpDialog(Info info)
         {
-            if (this.trialExpList.Items.Contains(info.name))
+            if (this.trialExpList.Items.Cast<string>().Any(i => i.StartsWith(info.name + " (")))
             {
                 throw new ArgumentException(info.name + " is listed already.", "info");
             }
-            this.trialExpList.Items.Add(info.name);
+            this.trialExpList.Items.Add(info.name + " (" + info.ActiveVersionNumber + ")");
         }
 
         public void ShowTrailExpDialog()
