@@ -58,21 +58,20 @@ namespace QuadaRoAgentServer.packageProcess
         private void Download(Strategy version)
         {
             string name = version.ItemName + " " + version.Number;
-            ItemSingleton.Instance.SetVersionStatus(version, VersionStatus.Downloading);
-            this.OnDownloadStep?.Invoke();
-            Trace.TraceInformation("Downloading", name, new StatusInformation()
-            {
-                Type = StatusInformation.StatusInformationType.eWorkingInProgress,
-                Hint = "Downloading TradingApps",
-                Content = name
-            });
-
             string package = PackageInfoSingleton.Instance.GetPackageFolder(version);
             string error = package == null ? "The package server does not hold the package of " + name : null;
             try
             {
                 if (package != null)
                 {
+                    ItemSingleton.Instance.SetVersionStatus(version, VersionStatus.Downloading);
+                    this.OnDownloadStep?.Invoke();
+                    Trace.TraceInformation("Downloading", name, new StatusInformation()
+                    {
+                        Type = StatusInformation.StatusInformationType.eWorkingInProgress,
+                        Hint = "Downloading TradingApps",
+                        Content = name
+                    });
                     Directory.CreateDirectory(LocalFolder(version));
                     foreach (string file in Directory.GetFiles(package))
                     {
