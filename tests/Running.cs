@@ -49,15 +49,7 @@ namespace TelraRo.Tests
 
         public static T Get<T>(object owner, string field)
         {
-            for (Type type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (info != null)
-                {
-                    return (T)info.GetValue(owner);
-                }
-            }
-            throw new MissingFieldException(owner.GetType().Name, field);
+            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
         public static T Ui<T>(Func<T> read)
