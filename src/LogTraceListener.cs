@@ -89,8 +89,8 @@ namespace TalsaNia
                 foreach (object o in args)
                 {
                     // Exact type tests: a subclass of StatusInformation is not picked out and
-                    // falls to the plain ToString branch. A null entry in args would throw here.
-                    if (o.GetType() == typeof(String))
+                    // falls to the plain ToString branch. A null entry gives an empty line.
+                    if (o == null || o.GetType() == typeof(String))
                     {
                         messageFromArgs = (String)o;
                         sb.Append("\r\n >>> ");
@@ -125,9 +125,9 @@ namespace TalsaNia
                 }
             }
 
-            // Without a form there is nothing to marshal onto, so the event is dropped after the
-            // text has been built.
-            if (this.MainForm != null)
+            // Without a form, or before its handle exists or after it is disposed, there is
+            // nothing to marshal onto, so the event is dropped after the text has been built.
+            if (this.MainForm != null && this.MainForm.IsHandleCreated)
             {
                 String lineFormatedFromOtherArgs = "...";
 
@@ -161,7 +161,7 @@ namespace TalsaNia
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType,
             int id, string message)
         {
-            if (this.MainForm != null)
+            if (this.MainForm != null && this.MainForm.IsHandleCreated)
             {
                 switch (eventType)
                 {

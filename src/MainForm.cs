@@ -94,7 +94,10 @@ namespace TalsaNia
 
         private void clearAllRecentInformation()
         {
-            _recentlyDownloaded.Clear();
+            lock (locker)
+            {
+                _recentlyDownloaded.Clear();
+            }
         }
 
         /// <summary>
@@ -728,104 +731,109 @@ namespace TalsaNia
                 Log4NetHelper.LogInstance.Debug("download completed - > clearing the download dialog");
                 agentUI.ClearDownloadDialog();
 
-                List<RecentItemInformation> recentDownload = getAllRecentInformation();
-                int autoInstalled = 0;
-                Log4NetHelper.LogInstance.DebugFormat("download completed - > we have {0} items to analyze",recentDownload.Count);
-
-                foreach (RecentItemInformation itemInfo in recentDownload)
+                // Held from the copy to the clear, so a version recorded meanwhile waits for the
+                // next dialog instead of being cleared unannounced.
+                lock (locker)
                 {
-                    Log4NetHelper.LogInstance.DebugFormat("Analizing item {0} to the recently added", itemInfo.Item.Name);
-                    string itemName = itemInfo.Item.Name;
+                    List<RecentItemInformation> recentDownload = getAllRecentInformation();
+                    int autoInstalled = 0;
+                    Log4NetHelper.LogInstance.DebugFormat("download completed - > we have {0} items to analyze",recentDownload.Count);
 
-                    // check if it contains a simulator version
-                    if (!isSimulator)
+                    foreach (RecentItemInformation itemInfo in recentDownload)
                     {
-                        isSimulator = itemInfo.Item.Versions.Count(c => c.StatusValue == VersionStatus.Active) <=1;
-                    }
+                        Log4NetHelper.LogInstance.DebugFormat("Analizing item {0} to the recently added", itemInfo.Item.Name);
+                        string itemName = itemInfo.Item.Name;
 
-                    // A multi-version item whose count of recorded versions differs from its full
-                    // version count lists each recorded version under its own version name. Every
-                    // other item, single-version ones included, lists just its last version under
-                    // the item name. For example, 3 versions with 1 recorded takes this branch; 2
-                    // versions with 2 recorded takes the else branch.
-                    if (itemInfo.Item.Versions.Count > 1 && itemInfo.Item.Versions.Count != itemInfo.Versions.Values.Count)
-                    {
-
-                        QuadaRoAgentUI.Interactions.Info info = new QuadaRoAgentUI.Interactions.Info();
-
-                        foreach (Strategy v in itemInfo.Versions.Values)
+                        // check if it contains a simulator version
+                        if (!isSimulator)
                         {
-                            // Auto-install versions are counted instead of being shown in the
-                            // dialog.
-                            if (VersionUtils.IsAutoInstallProduct(v.MinorVersion))
+                            isSimulator = itemInfo.Item.Versions.Count(c => c.StatusValue == VersionStatus.Active) <=1;
+                        }
+
+                        // A multi-version item whose count of recorded versions differs from its full
+                        // version count lists each recorded version under its own version name. Every
+                        // other item, single-version ones included, lists just its last version under
+                        // the item name. For example, 3 versions with 1 recorded takes this branch; 2
+                        // versions with 2 recorded takes the else branch.
+                        if (itemInfo.Item.Versions.Count > 1 && itemInfo.Item.Versions.Count != itemInfo.Versions.Values.Count)
+                        {
+
+                            QuadaRoAgentUI.Interactions.Info info = new QuadaRoAgentUI.Interactions.Info();
+
+                            foreach (Strategy v in itemInfo.Versions.Values)
                             {
-                                autoInstalled++;
+                                // Auto-install versions are counted instead of being shown in the
+                                // dialog.
+                                if (VersionUtils.IsAutoInstallProduct(v.MinorVersion))
+                                {
+                                    autoInstalled++;
+                                }
+                                else
+                                {
+                                    info.name = v.Name;
+                                    info.status = QuadaRoAgentUI.Interactions.Status.eReady;
+                                    info.tagData = v;
+                                    info.expiration = v.Expiration;
+                                    info.hasWorkspace = HasWorkspace(v) || VersionUtils.ContainsTradingApp(v);
+                                    info.targetForWorkspace = v;
+                                    info.ActiveVersionNumber = v.Number;
+                                    info.trialFinalization = v.TrialFinalization;
+                                    info.association = v.Association;
+                                    info.MinBuild = v.Builds.Count > 0 ? v.Builds[0] : string.Empty;
+                                    // count is the number of items in this batch, not the number of
+                                    // versions listed.
+                                    info.count = recentDownload.Count;
+
+                                    agentUI.AddDownloadItemToDialog(info);
+                                    Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", itemInfo.Item.Name);
+
+
+                                }
                             }
-                            else
+                        }
+                        else
+                        {
+                            QuadaRoAgentUI.Interactions.Info info = new QuadaRoAgentUI.Interactions.Info();
+
                             {
-                                info.name = v.Name;
-                                info.status = QuadaRoAgentUI.Interactions.Status.eReady;
-                                info.tagData = v;
-                                info.expiration = v.Expiration;
-                                info.hasWorkspace = HasWorkspace(v) || VersionUtils.ContainsTradingApp(v);
-                                info.targetForWorkspace = v;
-                                info.ActiveVersionNumber = v.Number;
-                                info.trialFinalization = v.TrialFinalization;
-                                info.association = v.Association;
-                                info.MinBuild = v.Builds.Count > 0 ? v.Builds[0] : string.Empty;
-                                // count is the number of items in this batch, not the number of
-                                // versions listed.
-                                info.count = recentDownload.Count;
+                                Strategy v = itemInfo.Item.Versions[itemInfo.Item.Versions.Count - 1];
 
-                                agentUI.AddDownloadItemToDialog(info);
-                                Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", itemInfo.Item.Name);
+                                if (VersionUtils.IsAutoInstallProduct(v.MinorVersion))
+                                {
+                                    autoInstalled++;
+                                }
+                                else
+                                {
+                                    info.name = itemName;
+                                    info.status = QuadaRoAgentUI.Interactions.Status.eReady;
+                                    info.tagData = v;
+                                    info.expiration = v.Expiration;
+                                    info.hasWorkspace = HasWorkspace(v) || VersionUtils.ContainsTradingApp(v);
+                                    info.targetForWorkspace = v;
+                                    info.count = recentDownload.Count;
+                                    info.ActiveVersionNumber = v.Number;
+                                    info.association = v.Association;
+                                    info.trialFinalization = v.TrialFinalization;
+                                    info.MinBuild = v.Builds.Count > 0 ? v.Builds[0] : string.Empty;
 
+                                    Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", itemInfo.Item.Name);
 
+                                    agentUI.AddDownloadItemToDialog(info);
+                                }
                             }
                         }
                     }
-                    else
-                    {
-                        QuadaRoAgentUI.Interactions.Info info = new QuadaRoAgentUI.Interactions.Info();
 
-                        {
-                            Strategy v = itemInfo.Item.Versions[itemInfo.Item.Versions.Count - 1];
+                    Log4NetHelper.LogInstance.DebugFormat("recents count {0} ", recentDownload.Count);
 
-                            if (VersionUtils.IsAutoInstallProduct(v.MinorVersion))
-                            {
-                                autoInstalled++;
-                            }
-                            else
-                            {
-                                info.name = itemName;
-                                info.status = QuadaRoAgentUI.Interactions.Status.eReady;
-                                info.tagData = v;
-                                info.expiration = v.Expiration;
-                                info.hasWorkspace = HasWorkspace(v) || VersionUtils.ContainsTradingApp(v);
-                                info.targetForWorkspace = v;
-                                info.count = recentDownload.Count;
-                                info.ActiveVersionNumber = v.Number;
-                                info.association = v.Association;
-                                info.trialFinalization = v.TrialFinalization;
-                                info.MinBuild = v.Builds.Count > 0 ? v.Builds[0] : string.Empty;
+                    notifyIconDownload.BalloonTipText = "Downloading Completed";
+                        notifyIconDownload.Visible = true;
+                        notifyIconDownload.ShowBalloonTip(10000);
 
-                                Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", itemInfo.Item.Name);
-
-                                agentUI.AddDownloadItemToDialog(info);
-                            }
-                        }
-                    }
+                    // Clearing after the dialog is filled keeps the next batch from listing items
+                    // already announced.
+                    clearAllRecentInformation();
                 }
-
-                Log4NetHelper.LogInstance.DebugFormat("recents count {0} ", recentDownload.Count);
-
-                notifyIconDownload.BalloonTipText = "Downloading Completed";
-                    notifyIconDownload.Visible = true;
-                    notifyIconDownload.ShowBalloonTip(10000);
-
-                // Clearing after the dialog is filled keeps the next batch from listing items
-                // already announced.
-                clearAllRecentInformation();
 
 
             }

@@ -299,10 +299,12 @@ namespace TelraRo.Tests
             Trace.TraceWarning("warning line");
             Listener().TraceEvent(null, "test", TraceEventType.Verbose, 0, "verbose line", "detail");
             Trace.TraceError("error line", new InvalidOperationException("broken thing"));
+            Trace.TraceInformation("null line", (string)null);
             Until("the error line", () => Log().Contains("error line\r\n >>> System.InvalidOperationException: broken thing"));
             Assert.Matches(@"Information: .* info line\r\n >>> detail text", Log());
             Assert.Matches(@"Warning: .* warning line", Log());
             Assert.DoesNotContain("verbose line", Log());
+            Until("the null line", () => Log().Contains("null line\r\n >>> "));
         }
 
         [Fact]
