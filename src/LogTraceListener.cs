@@ -1,15 +1,12 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 using System.Windows.Forms;
 
 
 namespace TalsaNia
 {
-    [StructLayout(LayoutKind.Auto, CharSet = CharSet.Unicode)]
     public class LogTraceListener : TraceListener
     {
         // LogDispatcher = delegate(text, eventType) 
@@ -73,11 +70,7 @@ namespace TalsaNia
             TraceEventType eventType, int id, string format,
             params object[] args)
         {
-            string messageFromArgs = null;
-            Exception exceptionFromArgs = null;
-
             StringBuilder sb = new StringBuilder();
-            Int32 messageCount = 0;
             Logging.StatusInformation statusInfo = null;
             
             sb.Append(System.DateTime.Now.ToString());
@@ -92,10 +85,8 @@ namespace TalsaNia
                     // falls to the plain ToString branch. A null entry gives an empty line.
                     if (o == null || o.GetType() == typeof(String))
                     {
-                        messageFromArgs = (String)o;
                         sb.Append("\r\n >>> ");
-                        sb.Append(messageFromArgs);
-                        messageCount += 1;
+                        sb.Append(o);
                     }
                     else
                     {
@@ -107,19 +98,9 @@ namespace TalsaNia
                         }
                         else
                         {
-                            // IsSubclassOf is false for a plain Exception instance, so that one
-                            // takes the ToString branch, which gives the same text.
-                            if (o.GetType().IsSubclassOf(typeof(Exception)))
-                            {
-                                exceptionFromArgs = (Exception)o;
-                                sb.Append("\r\n >>> ");
-                                sb.Append(exceptionFromArgs.ToString());
-                            }
-                            else
-                            {
-                                sb.Append("\r\n >>> ");
-                                sb.Append(o.ToString());
-                            }
+                            // Exceptions and every other argument show their ToString text.
+                            sb.Append("\r\n >>> ");
+                            sb.Append(o.ToString());
                         }
                     }
                 }
@@ -129,17 +110,14 @@ namespace TalsaNia
             // nothing to marshal onto, so the event is dropped after the text has been built.
             if (this.MainForm != null && this.MainForm.IsHandleCreated)
             {
-                String lineFormatedFromOtherArgs = "...";
-
                 switch (eventType)
                 {
                     case TraceEventType.Error:
                     case TraceEventType.Warning:
                     case TraceEventType.Information:
-                        lineFormatedFromOtherArgs = sb.ToString();
                         // BeginInvoke queues the call on the form's UI thread and returns at once,
                         // so tracing from worker threads does not block on the UI.
-                        MainForm.BeginInvoke(this.LogDispatcher, lineFormatedFromOtherArgs, eventType);
+                        MainForm.BeginInvoke(this.LogDispatcher, sb.ToString(), eventType);
                         break;
                     // discard all other events
                     default:
