@@ -928,11 +928,9 @@ namespace TalsaNia
         }
         void agentApplication_FeedStatusChanged(int newStatus)
         {
-            EFeedStatus status = (EFeedStatus)newStatus;
-
             // Stored before posting, so UpdateFeedStatus reads whatever status is latest when it
             // runs, not necessarily the one from this event.
-            FeedStatus = status;
+            FeedStatus = (EFeedStatus)newStatus;
 
             this.BeginInvoke(new DelegateUtils.NoParameter(UpdateFeedStatus));
 
@@ -1052,7 +1050,7 @@ namespace TalsaNia
             {
                 if (version.Item != null)
                 {
-                    this.BeginInvoke(new DelegateUtils.StringParameter(agentUI.RemoveItem), new object[] { version.Item.Name });
+                    this.BeginInvoke(new DelegateUtils.StringParameter(agentUI.RemoveItem), version.Item.Name);
                     Log4NetHelper.LogInstance.DebugFormat("Dashboard Item Status, Removed: {0}", version.Item.Name);
                 }
                 else
@@ -1316,22 +1314,17 @@ namespace TalsaNia
         private Strategy GetPreviousVersion(Strategy version)
         {
             Strategy previousVersion = null;
-            Item item = version.Item;
             try
             {
                 // The previous version is the non-pending version with the highest StrategyID. It
                 // is null when there is none, or when the query throws, since that exception is
                 // swallowed.
-                previousVersion = item.Versions.Where(c => !c.StatusValue.Equals(VersionStatus.PendingUpdate)).OrderByDescending(
+                previousVersion = version.Item.Versions.Where(c => !c.StatusValue.Equals(VersionStatus.PendingUpdate)).OrderByDescending(
                     c => c.StrategyID).Take(1).SingleOrDefault();
             }
             catch (Exception)
             {
 
-            }
-            finally
-            {
-                item = null;
             }
             return previousVersion;
         }
